@@ -31,7 +31,7 @@ namespace OnTimeRemoteServer
             if(File.Exists(configFilePath)) {
                 var settings = AppSettings.Deserialize(configFilePath);
                 AppDomain.CurrentDomain.SetData("AppSettings", settings);
-                Application["PublicSecurityToken"] = string.IsNullOrEmpty(settings.SecurityToken) ? new Guid() : new Guid(settings.SecurityToken);
+                Application["PublicSecurityToken"] = string.IsNullOrEmpty(settings.SecurityToken) ? Guid.NewGuid() : new Guid(settings.SecurityToken);
                 Application["OnTimeRemoteConString"] = settings.ConString;
             }
             else {

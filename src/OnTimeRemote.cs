@@ -182,7 +182,15 @@ namespace OnTimeRemoteServer
 
                 lock (_transactionsLock)
                 {
-                    _transactions.Add(transactionID, th);
+                    try
+                    {
+                        _transactions.Add(transactionID, th);
+                    }
+                    catch
+                    {
+                        conn.Close();
+                        throw;
+                    }
                 }
             }
             catch (System.Exception ex)

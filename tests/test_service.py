@@ -1,4 +1,5 @@
-# Drives the service as ./start runs it (fresh SQLite file, second copy of src/ with EnterpriseRequiresSSL under /ssl/) over SOAP.
+# Drives the service as ./start runs it (fresh SQLite file, copies of src/ with EnterpriseRequiresSSL under /ssl/ and with no
+# SecurityToken under /notoken/) over SOAP.
 import base64, gzip, os, re, shutil, signal, subprocess, time
 import pytest, requests
 
@@ -13,10 +14,11 @@ TXN = '<transactionID>%s</transactionID>'
 @pytest.fixture(scope='module')
 def log(tmp_path_factory):
     tmp = tmp_path_factory.mktemp('run')
-    shutil.copytree(os.path.join(ROOT, 'src'), tmp / 'ssl')
-    config = tmp / 'ssl' / 'OnTime.config'
-    config.write_text(config.read_text().replace('>false<', '>true<'))
-    env = dict(os.environ, PYTHONUNBUFFERED='1', ONTIME_APPS='/:%s/src,/ssl/:%s/ssl' % (ROOT, tmp))
+    for app, old, new in (('ssl', '>false<', '>true<'), ('notoken', TOKEN, '')):
+        shutil.copytree(os.path.join(ROOT, 'src'), tmp / app)
+        config = tmp / app / 'OnTime.config'
+        config.write_text(config.read_text().replace(old, new))
+    env = dict(os.environ, PYTHONUNBUFFERED='1', ONTIME_APPS='/:%s/src,/ssl/:%s/ssl,/notoken/:%s/notoken' % (ROOT, tmp, tmp))
     out = tmp / 'start.log'
     proc = subprocess.Popen([os.path.join(ROOT, 'start')], cwd=tmp, env=env, stdout=open(out, 'w'),
                             stderr=subprocess.STDOUT, start_new_session=True)
@@ -78,8 +80,8 @@ def test_landing_page(log):
 
 
 def test_security_violation_runs_nothing(table):
-    for token, private in ((PRIVATE, PRIVATE), (TOKEN, TOKEN)):
-        text = call('ExecuteNonQuery', sql('DELETE FROM t'), token, private)
+    for token, private, path in ((PRIVATE, PRIVATE, ''), (TOKEN, TOKEN, ''), (PRIVATE, PRIVATE, 'notoken/')):
+        text = call('ExecuteNonQuery', sql('DELETE FROM t'), token, private, path)
         assert 'soap:Fault' in text and 'Security violation' in text
     assert result('ExecuteScalar', sql('SELECT COUNT(*) FROM t')) == '2'
 
