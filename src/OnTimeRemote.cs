@@ -173,24 +173,15 @@ namespace OnTimeRemoteServer
                 try
                 {
                     th = new TransactionHelper(_connectionString, conn.BeginTransaction(), transactionID);
+                    lock (_transactionsLock)
+                    {
+                        _transactions.Add(transactionID, th);
+                    }
                 }
                 catch
                 {
                     conn.Close();
                     throw;
-                }
-
-                lock (_transactionsLock)
-                {
-                    try
-                    {
-                        _transactions.Add(transactionID, th);
-                    }
-                    catch
-                    {
-                        conn.Close();
-                        throw;
-                    }
                 }
             }
             catch (System.Exception ex)
