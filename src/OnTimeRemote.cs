@@ -17,16 +17,16 @@ namespace OnTimeRemoteServer
     public class OnTimeRemote : WebService
     {
         private readonly string _connectionString;
-        private readonly System.Guid _publicToken;
-        private readonly System.Guid _privateToken;
-        private readonly Dictionary<System.Guid, TransactionHelper> _transactions;
+        private readonly Guid _publicToken;
+        private readonly Guid _privateToken;
+        private readonly Dictionary<Guid, TransactionHelper> _transactions;
         private readonly object _transactionsLock;
 
         public OnTimeRemote()
         {
             // pull in our server only things
-            _privateToken = (System.Guid)Application["PrivateSecurityToken"];
-            _transactions = (Dictionary<System.Guid, TransactionHelper>)Application["OnTimeRemoteTransactions"];
+            _privateToken = (Guid)Application["PrivateSecurityToken"];
+            _transactions = (Dictionary<Guid, TransactionHelper>)Application["OnTimeRemoteTransactions"];
             _transactionsLock = Application["OnTimeRemoteTransactionsLock"];
 
             // see if the configurable utility wants us to override the default settings
@@ -73,7 +73,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public byte[] ExecuteDataSetTxn(Guid publicToken, Guid privateToken, System.Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
+        public byte[] ExecuteDataSetTxn(Guid publicToken, Guid privateToken, Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
         {
             CheckSecurity(publicToken, privateToken);
             TransactionHelper th;
@@ -111,7 +111,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public int ExecuteNonQueryTxn(Guid publicToken, Guid privateToken, System.Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
+        public int ExecuteNonQueryTxn(Guid publicToken, Guid privateToken, Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
         {
             CheckSecurity(publicToken, privateToken);
             TransactionHelper th;
@@ -142,7 +142,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public object ExecuteScalarTxn(Guid publicToken, Guid privateToken, System.Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
+        public object ExecuteScalarTxn(Guid publicToken, Guid privateToken, Guid transactionID, CommandType commandType, string commandText, ref SqlParameter[] commandParameters)
         {
             CheckSecurity(publicToken, privateToken);
             TransactionHelper th;
@@ -162,7 +162,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public bool ExecuteBeginTransaction(Guid publicToken, Guid privateToken, System.Guid transactionID)
+        public bool ExecuteBeginTransaction(Guid publicToken, Guid privateToken, Guid transactionID)
         {
             CheckSecurity(publicToken, privateToken);
             try
@@ -193,7 +193,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public bool ExecuteCommitTransaction(Guid publicToken, Guid privateToken, System.Guid transactionID)
+        public bool ExecuteCommitTransaction(Guid publicToken, Guid privateToken, Guid transactionID)
         {
             CheckSecurity(publicToken, privateToken);
             SqlConnection connToClose = null;
@@ -243,7 +243,7 @@ namespace OnTimeRemoteServer
         }
 
         [WebMethod]
-        public bool ExecuteRollbackTransaction(Guid publicToken, Guid privateToken, System.Guid transactionID)
+        public bool ExecuteRollbackTransaction(Guid publicToken, Guid privateToken, Guid transactionID)
         {
             CheckSecurity(publicToken, privateToken);
             SqlConnection connToClose = null;
@@ -281,7 +281,7 @@ namespace OnTimeRemoteServer
             return true;
         }
 
-        private void CheckSecurity(System.Guid publicToken, System.Guid privateToken)
+        private void CheckSecurity(Guid publicToken, Guid privateToken)
         {
             if (publicToken != _publicToken || privateToken != _privateToken)
             {
