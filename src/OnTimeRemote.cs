@@ -38,8 +38,7 @@ namespace OnTimeRemoteServer
                         _connectionString = tmp;
                 }
                 if (ctx.Items.Contains("HostedSecurityToken") && ctx.Items["HostedSecurityToken"] is Guid ) {
-                    var t = (Guid)ctx.Items["HostedSecurityToken"];
-                    _publicToken = t;
+                    _publicToken = (Guid)ctx.Items["HostedSecurityToken"];
                 }
             }
 
