@@ -16,7 +16,7 @@ namespace OnTimeRemoteServer
 
         protected void Application_Start(object sender, EventArgs e)
         {
-            Application["PrivateSecurityToken"] = new Guid("00000000-0000-0000-0000-000000000000");
+            Application["PrivateSecurityToken"] = Guid.Empty;
             Application["OnTimeRemoteTransactions"] = new Dictionary<Guid, TransactionHelper>();
             Application["OnTimeRemoteTransactionsLock"] = new object();
             try {
